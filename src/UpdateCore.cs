@@ -20,7 +20,7 @@ namespace JalneVia
     /// </summary>
     public static class UpdateCore
     {
-        public const string Site = "https://updates.example";
+        public static string Site = "https://updates.example";
 
         public const string PublicBlob = "RUNTMSAAAACgZ0OfEboSLc8Hz8Z2BXuHM2XBx2rx8BsGTWoe/b80J4NuNFZnEN+4jvKbv3E8AN/le7JEzb61Gk3QfOPRM8F5";
 
@@ -176,9 +176,9 @@ namespace JalneVia
                 Verify(result); return result;
             }
         }
-        public static async Task<string> Download(Envelope envelope, string folder, IProgress<string> progress)
+        public static async Task<string> Download(Envelope envelope, string folder, IProgress<string> progress, byte[] publicBlob = null)
         {
-            Release release = Verify(envelope);
+            Release release = Verify(envelope, publicBlob);
             Package p = release.Package;
             if (p.parts == null || p.parts.Length == 0 || p.parts.Length > 64 || p.size < 1 || p.size > 400000000) { throw new Exception("Invalid package size."); }
             Directory.CreateDirectory(folder);

@@ -12,7 +12,7 @@ namespace JalneVia.Tests
 
         public void Dispose() => Directory.Delete(root, true);
 
-        static string Folder(string folder, params string[] namesAndTexts)
+        internal static string Folder(string folder, params string[] namesAndTexts)
         {
             for (int i = 0; i < namesAndTexts.Length; i += 2)
             {
@@ -50,7 +50,7 @@ namespace JalneVia.Tests
         [Fact]
         public void ApplyRefusesBeforeReplacingAnything()
         {
-            var ready = Prepare("1.0");
+            var ready = Prepare("1.0.0.0");
             string exe = Path.Combine(ready.Target, "ALVIZO.exe"), dll = Path.Combine(ready.Target, "ALVIZO.dll");
 
             File.Delete(exe);
@@ -65,7 +65,7 @@ namespace JalneVia.Tests
             }
             File.WriteAllText(exe, "old exe");
 
-            // The installed dll's assembly version, 1.0.0.0, is not older than the release.
+            // The installed dll's assembly version, 1.0.0.0, is the release's own.
             File.Copy(typeof(UpdateCore).Assembly.Location, dll, true);
             Assert.Equal("ALVIZO is already on this version or newer.", Refusal(ready));
             File.WriteAllText(dll, "old dll");
