@@ -10,7 +10,11 @@ namespace JalneVia.Tests
         readonly UpdateService service = new UpdateService();
         readonly string root = Path.Combine(Path.GetTempPath(), "alvizo-test-" + Guid.NewGuid().ToString("N"));
 
-        public void Dispose() => Directory.Delete(root, true);
+        public void Dispose()
+        {
+            service.Dispose();
+            Directory.Delete(root, true);
+        }
 
         internal static string Folder(string folder, params string[] namesAndTexts)
         {

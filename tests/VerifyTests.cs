@@ -7,7 +7,7 @@ namespace JalneVia.Tests
 {
     public class VerifyTests
     {
-        readonly UpdateService service = new UpdateService();
+        static readonly UpdateService service = new UpdateService();
 
         static Release Manifest() => new Release
         {
