@@ -1,9 +1,4 @@
 using System;
-using System.Reflection.Emit;
-using System.IO;
-using System.Security.Cryptography;
-using System.Net.Http;
-using System.Net.Http.Headers;
 
 namespace JalneVia
 {
