@@ -65,8 +65,7 @@ namespace JalneVia
 
         public static string Machine()
         {
-            object v = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography", "MachineGuid", null);
-            string guid = v as string;
+            string guid = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography", "MachineGuid", null) as string;
             if (string.IsNullOrWhiteSpace(guid)) { throw new Exception("Cannot read PC identity."); }
             // Gives 64 uppercase hex characters. The raw MachineGuid is never sent.
             return Hash(Encoding.UTF8.GetBytes("ALVIZO|" + guid)).ToUpperInvariant();
@@ -85,7 +84,7 @@ namespace JalneVia
             Version v;
             // A manifest is accepted only if its package version equals its release version, so
             // parts and package for one version can't be paired with another version's file list.
-            if (r == null || r.Product != "ALVIZO Update" || !System.Version.TryParse(r.Version, out v) || r.Files == null || r.Files.Length < 3 || r.Files.Length > 2000 || r.Package == null || r.Package.version != r.Version) { throw new Exception("Invalid update manifest."); }
+            if (r == null || r.Product != "ALVIZO Update" || !Version.TryParse(r.Version, out v) || r.Files == null || r.Files.Length < 3 || r.Files.Length > 2000 || r.Package == null || r.Package.version != r.Version) { throw new Exception("Invalid update manifest."); }
             HashSet<string> paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             long size = 0;
             foreach (ReleaseFile f in r.Files)
@@ -196,7 +195,7 @@ namespace JalneVia
                     byte[] bytes = await http.GetByteArrayAsync(Site + part.path);
                     // Each part is checked by size and hash before writing, so a bad part stops
                     // the download before later parts are fetched.
-                    if (bytes.Length != part.size || UpdateCore.Hash(bytes) != part.sha256) { throw new Exception("Downloaded update failed verification."); }
+                    if (bytes.Length != part.size || Hash(bytes) != part.sha256) { throw new Exception("Downloaded update failed verification."); }
                     await output.WriteAsync(bytes, 0, bytes.Length);
                 }
             }
@@ -211,7 +210,7 @@ namespace JalneVia
                 using (HMACSHA256 mac = new HMACSHA256(Derive(envKey, "mac"))) using (FileStream input = File.OpenRead(archive)) { if (Hex(mac.ComputeHash(input)) != p.hmac) { throw new Exception("Update package authentication failed."); } }
                 string zip = Path.Combine(folder, "application.zip");
                 using (Aes aes = Aes.Create()) { aes.Key = Derive(envKey, "enc"); using (FileStream file = File.OpenRead(archive)) { byte[] iv = new byte[16]; if (file.Read(iv, 0, 16) != 16) { throw new Exception("Invalid update IV."); } aes.IV = iv; using (CryptoStream crypto = new CryptoStream(file, aes.CreateDecryptor(), CryptoStreamMode.Read)) using (FileStream outputFile = File.Create(zip)) { await crypto.CopyToAsync(outputFile); } } }
-                if (UpdateCore.HashFile(zip) != p.sha256) { throw new Exception("Update archive hash failed."); }
+                if (HashFile(zip) != p.sha256) { throw new Exception("Update archive hash failed."); }
                 File.Delete(archive);
                 return zip;
             }

@@ -108,7 +108,7 @@ namespace JalneVia
                 var ready = UpdateCore.Json.Deserialize<Ready>(File.ReadAllText(spec));
                 var signed = new Envelope { Payload = ready.Payload, Signature = ready.Signature };
                 // Verification runs before any waiting or applying.
-                UpdateCore.Verify(signed, null);
+                UpdateCore.Verify(signed);
                 status.Text = "Waiting for ALVIZO to close...";
                 // A zero or negative ParentPid skips the wait entirely.
                 if (ready.ParentPid > 0)
@@ -129,7 +129,7 @@ namespace JalneVia
                     catch (ArgumentException) { }
                 }
                 status.Text = "Applying verified update...";
-                await Task.Run(() => UpdateCore.Apply(ready, null));
+                await Task.Run(() => UpdateCore.Apply(ready));
                 // busy is cleared before Complete, whose Close would otherwise be cancelled by the
                 // Closing handler.
                 busy = false;
