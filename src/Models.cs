@@ -69,8 +69,8 @@ namespace JalneVia
         /// JavaScriptSerializer throws on any JSON text longer than MaxJsonLength characters;
         /// 3000000 raises its default of 2097152 so large manifests still serialize and parse.
         /// </summary>
-        private readonly System.Web.Script.Serialization.JavaScriptSerializer value = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 3000000 };
-        public string Serialize(object o) => value.Serialize(o);
-        public T Deserialize<T>(string s) => value.Deserialize<T>(s);
+        private readonly System.Web.Script.Serialization.JavaScriptSerializer serializer = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 3000000 };
+        public string Serialize(object o) => serializer.Serialize(o);
+        public T Deserialize<T>(string s) => serializer.Deserialize<T>(s);
     }
 }
